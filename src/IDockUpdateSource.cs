@@ -14,3 +14,10 @@ public interface IDockUpdateSource
     Task<string> DownloadAsync(DockRelease release, IProgress<double> progress,
                                CancellationToken cancellation);
 }
+
+public sealed record DockRelease(string Version, long Size, string Notes, string Url, string Sha256);
+
+public sealed class DockUpdates
+{
+    public static string CurrentVersion => string.Empty;
+}

@@ -628,7 +628,7 @@ public partial class MainWindow : Window
         shortcutDragActive = true;
         // DoDragDrop blocks until the drop. The finally block clears the drag state and saves even
         // if the drag is cancelled.
-        try { DragDrop.DoDragDrop(sender, draggedItem, DragDropEffects.Move); }
+        try { DragDrop.DoDragDrop((DependencyObject)sender, draggedItem, DragDropEffects.Move); }
         finally
         {
             shortcutDragActive = false;

@@ -41,6 +41,37 @@ public sealed partial class WindowsStartupRegistration : IStartupRegistration
 
     private string Command => $"\"{executable}\"";
 
+    /// <summary>
+    /// Never throws. Enabled needs the Run value to be this copy's quoted command, in any letter
+    /// case, and the approval value to be absent or to have an even first byte. CanChange is false
+    /// only when the store cannot be read; an invalid or moved copy can still turn startup off.
+    /// </summary>
+    public StartupState Read()
+    {
+        try
+        {
+            string? command = store.ReadString(runKey, ValueName);
+            byte[]? approval = store.ReadBinary(approvalKey, ValueName);
+            bool registered = string.Equals(command, Command, StringComparison.OrdinalIgnoreCase);
+            // Task Manager and Settings turn an entry off by writing an odd first byte.
+            bool approved = approval is not { Length: > 0 } || approval[0] % 2 == 0;
+            string description = (registered, approved, command) switch
+            {
+                (true, true, _) => "DockLite starts when you sign in to Windows.",
+                (true, false, _) => "DockLite's startup was turned off in Task Manager or Settings. Turn it on here to start DockLite at sign-in.",
+                (false, _, not null) => "Windows starts another copy of DockLite at sign-in. Turn this on to start this copy instead.",
+                _ when !ValidExecutable => "This copy of DockLite cannot start at sign-in. Open the installed copy to turn startup on.",
+                _ => "DockLite does not start when you sign in to Windows.",
+            };
+            return new(registered && approved, true, description);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException
+                                   or System.Security.SecurityException or InvalidOperationException)
+        {
+            return new(false, false, "Windows startup settings could not be read. " + ex.Message);
+        }
+    }
+
     public void SetEnabled(bool enabled)
     {
         // Only enabling is validated; disabling must still work from an invalid or moved copy.

@@ -1,0 +1,5 @@
+using System.Windows;
+
+namespace DockLite;
+
+public sealed class AppearanceWindow(ResourceDictionary resources, DockSettings settings, Action changed) : Window;
