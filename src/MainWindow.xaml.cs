@@ -579,7 +579,7 @@ public partial class MainWindow : Window
         OpenPath(item.DisplayName, item.Path);
     }
 
-    private static void OpenPath(string name, string path)
+    internal static void OpenPath(string name, string path)
     {
         try
         {
@@ -1660,7 +1660,7 @@ public partial class MainWindow : Window
         base.OnClosed(e);
     }
 
-    private static string TypeFor(string path, bool isDirectory)
+    internal static string TypeFor(string path, bool isDirectory)
     {
         if (isDirectory) return "Folders";
         return Path.GetExtension(path).ToLowerInvariant() switch
@@ -1672,7 +1672,7 @@ public partial class MainWindow : Window
         };
     }
 
-    private static System.Windows.Media.ImageSource? ThumbnailFor(string path)
+    internal static System.Windows.Media.ImageSource? ThumbnailFor(string path)
     {
         string extension = Path.GetExtension(path).ToLowerInvariant();
         if (extension is not (".png" or ".jpg" or ".jpeg" or ".gif" or ".bmp" or ".webp")) return null;
