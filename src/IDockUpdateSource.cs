@@ -29,6 +29,7 @@ public sealed record DockRelease(string Version, long Size, string Notes, string
 /// </summary>
 public sealed class DockUpdates : IDockUpdateSource
 {
+    private const string Mismatch = "The downloaded update does not match its published size and checksum.";
     private static readonly HttpClient Http = new();
     private readonly Uri feed;
 
@@ -79,7 +80,7 @@ public sealed class DockUpdates : IDockUpdateSource
                 {
                     // More bytes than the release names can never match it, so the download stops.
                     received += read;
-                    if (received > release.Size) break;
+                    if (received > release.Size) throw new InvalidDataException(Mismatch);
                     await file.WriteAsync(buffer.AsMemory(0, read), cancellation);
                     // Example: 5,242,880 of 15,728,640 bytes reports 0.33.
                     progress.Report((double)received / release.Size);
@@ -87,7 +88,7 @@ public sealed class DockUpdates : IDockUpdateSource
             }
             if (new FileInfo(path).Length != release.Size
                 || !string.Equals(Sha256Of(path), release.Sha256, StringComparison.OrdinalIgnoreCase))
-                throw new InvalidDataException("The downloaded update does not match its published size and checksum.");
+                throw new InvalidDataException(Mismatch);
             verified = true;
             return path;
         }
