@@ -53,7 +53,7 @@ public partial class AppearanceWindow : Window
         settings.DockHeight = DockHeight.Value;
         settings.Material = (string)Material.SelectedItem;
         settings.Shape = (string)Shape.SelectedItem;
-        settings.DockBackground = (string)DockBackground.SelectedItem;
+        settings.DockBackground = DockBackground.SelectedItem as string ?? "Off";
         settings.BackgroundContrast = Contrast.Value;
         settings.BackgroundSpeed = Speed.Value;
         settings.ChromeTrim = ChromeTrim.IsChecked == true;

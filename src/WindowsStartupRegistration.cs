@@ -68,7 +68,8 @@ public sealed partial class WindowsStartupRegistration : IStartupRegistration
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException
                                    or System.Security.SecurityException or InvalidOperationException)
         {
-            return new(false, false, "Windows startup settings could not be read. " + ex.Message);
+            return new(false, false, "DockLite could not read its Windows startup setting. " + ex.Message
+                                     + " Open this menu again to retry.");
         }
     }
 
