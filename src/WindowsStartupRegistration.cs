@@ -78,7 +78,7 @@ public sealed partial class WindowsStartupRegistration : IStartupRegistration
         // Only enabling is validated; disabling must still work from an invalid or moved copy.
         if (enabled && (!ValidExecutable || Command.Length > 260))
             throw new InvalidOperationException(
-                "Windows startup requires a valid DockLite.exe path shorter than 260 characters. " +
+                "Windows startup requires a valid DockLiteUltimate.exe path shorter than 260 characters. " +
                 "Open the installed copy and try again.");
 
         // Snapshots both values before any change so a failure can put them back exactly,

@@ -53,7 +53,8 @@ public sealed class StartupRegistrationTests : IDisposable
         string renamed = Path.Combine(folder, "Dock.exe");
         File.WriteAllBytes(renamed, []);
 
-        Assert.Throws<InvalidOperationException>(() => Registration(renamed).SetEnabled(true));
+        var refused = Assert.Throws<InvalidOperationException>(() => Registration(renamed).SetEnabled(true));
+        Assert.Contains("DockLiteUltimate.exe", refused.Message);
         Assert.Throws<InvalidOperationException>(() => Registration("DockLiteUltimate.exe").SetEnabled(true));
         Assert.Empty(store.Writes);
     }
