@@ -739,6 +739,9 @@ public partial class MainWindow : Window
         if (sender is not MenuItem item) return;
         settings.AutoHide = item.IsChecked;
         if (!settings.AutoHide) ShowDock();
+        // An open auto-hide window is refreshed, or its next change would write its stale check box
+        // back.
+        autoHideWindow?.Refresh();
         SyncSettingsMenus();
         ScheduleSave();
     }
@@ -1682,6 +1685,9 @@ public partial class MainWindow : Window
             image.BeginInit();
             image.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
             image.UriSource = new(path, UriKind.Absolute);
+            // The thumbnail shows as a 16-pixel icon, so a photo is decoded 32 pixels wide, enough
+            // for a high-DPI screen. At full size a folder of photos could not be held in memory.
+            image.DecodePixelWidth = 32;
             image.EndInit();
             image.Freeze();
             return image;
