@@ -126,8 +126,8 @@ public partial class MainWindow : Window
 
     public MainWindow() : this(new WindowsStartupRegistration(
             Environment.ProcessPath ?? string.Empty,
-            @"Software\Microsoft\Windows\CurrentVersion\Run",
-            @"Software\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved\Run",
+            WindowsStartupRegistration.RunKey,
+            WindowsStartupRegistration.ApprovalKey,
             null))
     {
     }
