@@ -394,7 +394,7 @@ public partial class MainWindow : Window
         }
         else
         {
-            Left = (work.Left + (work.Width - ActualWidth) / 2);
+            Left = work.Left + (work.Width - ActualWidth) / 2;
             Top = work.Bottom - ActualHeight - 12;
         }
 
@@ -894,7 +894,7 @@ public partial class MainWindow : Window
         if (Environment.TickCount64 - lastDragScroll < 90) return;
         var point = e.GetPosition(ShortcutStrip);
         double position = settings.VerticalLayout ? point.Y : point.X;
-        double edge = settings.VerticalLayout ? ((FrameworkElement)ShortcutStrip).ActualHeight : ((FrameworkElement)ShortcutStrip).ActualWidth;
+        double edge = settings.VerticalLayout ? ShortcutStrip.ActualHeight : ShortcutStrip.ActualWidth;
         if (position < 44) ScrollShortcuts(ShortcutOffset - 41);
         else if (position > edge - 44) ScrollShortcuts(ShortcutOffset + 41);
         else return;
@@ -1138,7 +1138,7 @@ public partial class MainWindow : Window
         {
             // Four buttons share the tile width less 8 px of margin per unit of scale. Example:
             // (118 − 8) / 4 = 27.5 px at scale 1.
-            button.Width = Math.Max(10, ((mediaTile.Width - 8 * scale) / 4));
+            button.Width = Math.Max(10, (mediaTile.Width - 8 * scale) / 4);
             button.Height = 20 * scale;
             button.FontSize = 10 * scale;
             button.Margin = new(scale, 0, scale, 0);
@@ -1174,7 +1174,7 @@ public partial class MainWindow : Window
             startInfo.ArgumentList.Add("--dock-session"); startInfo.ArgumentList.Add(sessionToken);
             using Process? process = Process.Start(startInfo);
             // Connect before sending a command.
-            mediaPipe = new("."  , "LorneTra-" + sessionToken, PipeDirection.InOut,
+            mediaPipe = new(".", "LorneTra-" + sessionToken, PipeDirection.InOut,
                 System.IO.Pipes.PipeOptions.CurrentUserOnly | System.IO.Pipes.PipeOptions.Asynchronous);
             await mediaPipe.ConnectAsync(15000, mediaLifetime.Token);
             // Commands queued before the connection are discarded. The companion always gets
