@@ -716,7 +716,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private void Fix_Click(object sender, RoutedEventArgs e)
+    private void MenuButton_Click(object sender, RoutedEventArgs e)
     {
         if (sender is Button { ContextMenu: { } menu } button)
         {
